@@ -85,7 +85,7 @@ namespace CommentEdit
                 mdf4Lib = new VMdf4Lib();
                 // The library may be initialized only once; a failed init disposes the instance so
                 // a later call can try again.
-                ErrorCode ret = mdf4Lib.Init(MDF4LIB_CUSTOMER_NAME, MDF4LIB_SERIAL_NUMBER, MDF4LIB_REG_KEY, null, true, true);       // Initialization may be done only once
+                ErrorCode ret = mdf4Lib.Init(MDF4LIB_CUSTOMER_NAME, MDF4LIB_SERIAL_NUMBER, MDF4LIB_REG_KEY, _logSink, true, true);       // Initialization may be done only once
                 if (ret != ErrorCode.RET_OK)
                 {
 
