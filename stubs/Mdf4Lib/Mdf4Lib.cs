@@ -99,9 +99,12 @@ namespace Vector.Mdf4LibDotNet
         {
             // ID block (64 bytes) and the first bytes of the HD block behind it.
             byte[] head = new byte[68];
-            using (FileStream stream = File.OpenRead(path))
+            if (File.Exists(path))
             {
-                stream.Read(head, 0, head.Length);
+                using (FileStream stream = File.OpenRead(path))
+                {
+                    stream.Read(head, 0, head.Length);
+                }
             }
             if ("MDF     " != Encoding.ASCII.GetString(head, 0, 8) || BitConverter.ToUInt16(head, 28) < 400 || "##HD" != Encoding.ASCII.GetString(head, 64, 4))
             {
