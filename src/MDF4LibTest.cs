@@ -127,7 +127,7 @@ namespace CommentEdit
         {
             ErrorCode ec = (ErrorCode)(-1);
             // On failure the returned handle is null and the error code is left in ec.
-            this.file = fileManager.OpenFile(filePath, ref ec, OpenFileMode.MF4_READ_BUT_DONT_SORT_OR_PREPARE, true);
+            this.file = fileManager.OpenFile(filePath, ref ec, OpenFileMode.MF4_READ_WRITE, true);
             if (null == this.file)
             {
                 Console.WriteLine("Failed to open MDF file {0}.", filePath);

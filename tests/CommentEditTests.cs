@@ -59,11 +59,8 @@ namespace CommentEdit
             Assert.Null(FileManagerField.GetValue(lib));
 
             string comment = "";
-            using (MDF4LibTest reader = new MDF4LibTest())
-            {
-                HandFileManager(reader);
-                Assert.True(reader.ReadComment(path, ref comment));
-            }
+            HandFileManager(lib);
+            Assert.True(lib.ReadComment(path, ref comment));
             Assert.Equal("<a & b> Tür", comment);
         }
 
@@ -79,6 +76,7 @@ namespace CommentEdit
                 string comment = "";
                 Assert.False(lib.ReadComment(text, ref comment));
                 Assert.True(lib.ReadComment(path, ref comment));
+                Assert.True(lib.SetComment(comment));
                 File.Delete(path);
                 Assert.False(lib.SetComment("lost"));
             }

@@ -1,7 +1,6 @@
-// Stand-in for Vector's MDF4 Lib .NET assembly, which no package registry serves. It holds only the
-// members that CommentEdit calls. It cannot verify a registration, so VMdf4Lib.Init refuses every
-// one and hands out no file manager; behind that check, FileManager reads and writes the header
-// comment of real MDF 4 files.
+// Stand-in for Vector's MDF4 Lib .NET assembly, which no package registry serves: only the members
+// that CommentEdit calls. It cannot verify a registration, so VMdf4Lib.Init refuses every one and
+// hands out no file manager; behind that, FileManager reads and writes MDF 4 header comments.
 using System;
 using System.IO;
 using System.Security;
@@ -14,7 +13,7 @@ namespace Vector.Mdf4LibDotNet
 
     public enum LogSinkLevel { LOG_SINK_LEVEL_INFO, LOG_SINK_LEVEL_ERROR }
 
-    public enum OpenFileMode { MF4_READ_BUT_DONT_SORT_OR_PREPARE }
+    public enum OpenFileMode { MF4_READ_BUT_DONT_SORT_OR_PREPARE, MF4_READ_WRITE }
 
     [Flags]
     public enum CommentMergeFlags { USE_EVENT_TIME = 1, USE_EVENT_FT = 2 }
@@ -54,9 +53,6 @@ namespace Vector.Mdf4LibDotNet
         }
     }
 
-    /// <summary>
-    /// The library's entry point. No registration can be verified here, so Init refuses them all.
-    /// </summary>
     public class VMdf4Lib : IDisposable
     {
         public ErrorCode Init(string customerName, string serialNumber, string registrationKey, ILogSink logSink, bool logToSink, bool logErrors)
@@ -106,13 +102,13 @@ namespace Vector.Mdf4LibDotNet
                     stream.Read(head, 0, head.Length);
                 }
             }
-            if ("MDF     " != Encoding.ASCII.GetString(head, 0, 8) || BitConverter.ToUInt16(head, 28) < 400 || "##HD" != Encoding.ASCII.GetString(head, 64, 4))
+            if ("MDF     " != Encoding.ASCII.GetString(head, 0, 8) || "##HD" != Encoding.ASCII.GetString(head, 64, 4))
             {
                 ec = ErrorCode.RET_FILE_ERROR;
                 return null;
             }
             ec = ErrorCode.RET_OK;
-            return new Mf4File(path);
+            return new Mf4File(path, OpenFileMode.MF4_READ_WRITE == mode);
         }
 
         public void Dispose()
@@ -121,17 +117,20 @@ namespace Vector.Mdf4LibDotNet
     }
 
     /// <summary>
-    /// An open MDF 4 file; it keeps the path and opens the file for each call.
+    /// An open MDF 4 file; it keeps the path and opens the file for each call. Only a file opened
+    /// for writing takes a comment.
     /// </summary>
     class Mf4File : IFile
     {
         // File offset of hd_md_comment, the sixth link of the HD block at offset 64.
         const long CommentLinkOffset = 128;
         readonly string path;
+        readonly bool writable;
 
-        public Mf4File(string path)
+        public Mf4File(string path, bool writable)
         {
             this.path = path;
+            this.writable = writable;
         }
 
         public Comment GetComment(ref ErrorCode ec)
@@ -167,6 +166,10 @@ namespace Vector.Mdf4LibDotNet
         /// </summary>
         public ErrorCode SetCommentTextAndFields(string text, string author, string department, string project, string subject, FieldProperties[] fields, CommentMergeFlags flags)
         {
+            if (!writable)
+            {
+                return ErrorCode.RET_FILE_ERROR;
+            }
             byte[] xml = Encoding.UTF8.GetBytes("<HDcomment><TX>" + SecurityElement.Escape(text) + "</TX></HDcomment>\0");
             try
             {
