@@ -23,8 +23,7 @@ namespace CommentEdit
             }
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
-            Form mf = new Form1(args[0]);
-            Application.Run(mf);
+            Application.Run(new Form1(args[0]));
         }
     }
 }
