@@ -29,10 +29,10 @@ namespace CommentEdit
             // An 8-byte pointer means a 64-bit process, so the x64 build and folder are chosen;
             // otherwise the 32-bit ones are.
             string bitPath = string.Format("\\{0}\\", IntPtr.Size == 8 ? "x64" : "win32");
-            string sDll = (System.Environment.Version.Major >= 4) ? "Mdf4Lib.netv40_x86.dll" : "Mdf4Lib.netv20_x86.dll";
-            string bDll = (System.Environment.Version.Major >= 4) ? "Mdf4Lib.netv40_x64.dll" : "Mdf4Lib.netv20_x64.dll";
+            string x86Dll = (System.Environment.Version.Major >= 4) ? "Mdf4Lib.netv40_x86.dll" : "Mdf4Lib.netv20_x86.dll";
+            string x64Dll = (System.Environment.Version.Major >= 4) ? "Mdf4Lib.netv40_x64.dll" : "Mdf4Lib.netv20_x64.dll";
 
-            string dllPath = string.Format("{0}\\{1}",execDir, (IntPtr.Size == 8 ? bDll : sDll));
+            string dllPath = string.Format("{0}\\{1}",execDir, (IntPtr.Size == 8 ? x64Dll : x86Dll));
             // Lowercasing lets the folder replacements below match regardless of the path's
             // original casing.
             dllPath = dllPath.ToLower();
